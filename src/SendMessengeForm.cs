@@ -359,6 +359,7 @@ namespace PocketEscargot
 
 
                 th_bcg = new Thread(new ThreadStart(Connect_to_Server));
+                th_bcg.IsBackground = true;
                 th_bcg.Start();
             }
             else
@@ -638,7 +639,7 @@ namespace PocketEscargot
         /// <summary>
         /// 取绝对地址函数
         /// </summary>
-        private static string juedui_path()
+        internal static string juedui_path()
         {
             string fileName = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
             char[] div = { '\\' };
