@@ -589,9 +589,9 @@ namespace PocketEscargot
                             //msg (消息本体)
                             else if (temp_sp[0] == "MSG")
                             {
-                                if (int.Parse(temp_sp[3]) > (126 + 1))
+                                if (int.Parse(temp_sp[3]) > 126)
                                 {
-                                    msg_temp = int.Parse(temp_sp[3]) - 127;                                   
+                                    msg_temp = int.Parse(temp_sp[3]) - 126;
                                 }
                             }
                             else if (temp_sp[0] == "X-MMS-IM-Format:" && msg_temp > 0)
@@ -767,7 +767,7 @@ namespace PocketEscargot
                     string action = response.Substring(7);
                     if (action == "show")
                     {
-
+                        this.Show();
                         this.Activate();
                     }
                 }
