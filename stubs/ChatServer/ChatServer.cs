@@ -84,8 +84,8 @@ namespace ChatServer
                 }
             }
             Listen(sb_port, false);
-            Console.WriteLine("notification port " + ns_port + ", switchboard " + switchboard);
             Listen(ns_port, true);
+            Console.WriteLine("notification port " + ns_port + ", switchboard " + switchboard);
         }
 
         static List<string> List_of(string account)
