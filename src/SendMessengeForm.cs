@@ -726,9 +726,9 @@ namespace PocketEscargot
                 this.textBox1.ScrollToCaret();
 
 
-                if (frm_show_or_hide == 1)
+                if (frm_show_or_hide == 1 || !this.Visible)
                 {
-                    //窗口为后台运行
+                    //窗口为后台运行或隐藏
                     //提示新消息
                     this.notification1.Text = "<html><body style='font-family:Tahoma;font-size:10pt;'><p><strong>" + name_ + "</strong></p><p>" + Jian_lue_mes(mes_) + "</p><p><a href='action:show'>查看</a><a href='action:hide'>忽略</a></p></body></html>";
                     this.notification1.Visible = true;
