@@ -229,7 +229,7 @@ namespace PocketEscargot.Tests
         }
 
         [Test]
-        public void A_call_opens_a_hidden_chat_that_shows_each_message_whole()
+        public void A_call_opens_a_hidden_chat_that_shows_each_message_whole_and_is_shown_from_the_notification()
         {
             Peer bob = Peer_online("bob", ns);
             Sign_in("alice");
@@ -238,16 +238,8 @@ namespace PocketEscargot.Tests
             Send_msg(sb, "x");
             Wait_for(() => form.chat_form.textBox1.Text.Contains(" bob 说]：\r\nx\r\n"));
             StringAssert.Contains(" bob 说]：\r\nhello\r\n", On(() => form.chat_form.textBox1.Text));
-        }
 
-        [Test]
-        public void Viewing_the_notification_shows_the_hidden_chat()
-        {
-            Peer bob = Peer_online("bob", ns);
-            Sign_in("alice");
-            Peer sb = Call(bob, "bob", "alice");
-            Send_msg(sb, "hello");
-
+            //通知的"查看"显示隐藏的聊天窗口
             Button view = null;
             Wait_for(delegate
             {
