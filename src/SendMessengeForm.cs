@@ -818,6 +818,10 @@ namespace PocketEscargot
                         break;
                     }
                 }
+                if (list_byte.Count > 0 && list_byte[list_byte.Count - 1] == '\n')
+                {
+                    list_byte.RemoveAt(list_byte.Count - 1);
+                }
                 if (list_byte.Count > 0 && list_byte[list_byte.Count - 1] == '\r')
                 {
                     list_byte.RemoveAt(list_byte.Count - 1);
