@@ -602,6 +602,15 @@ namespace PocketEscargot
                         }
                     }
                 }
+                //连接已断开或已关闭
+                catch (IOException)
+                {
+                    break;
+                }
+                catch (ObjectDisposedException)
+                {
+                    break;
+                }
                 catch { }
             }
         }
@@ -790,9 +799,9 @@ namespace PocketEscargot
                 while (read_byte < msg_temp_2)
                 {
                     int read_count = tcp_stream.Read(chunk, 0, Math.Min(chunk.Length, msg_temp_2 - read_byte));
-                    if (read_count == 0)
+                    if (read_count == 0)//服务器已断开连接
                     {
-                        break;
+                        throw new EndOfStreamException();
                     }
                     buffer_temp.Write(chunk, 0, read_count);
                     read_byte += read_count;
@@ -810,7 +819,7 @@ namespace PocketEscargot
                     int read_count = tcp_stream.Read(bbuffer, 0, 1);
                     if (read_count == 0)//服务器已断开连接
                     {
-                        break;
+                        throw new EndOfStreamException();
                     }
                     list_byte.Add(bbuffer[0]);
                     if (bbuffer[0] == '\n')

@@ -93,7 +93,10 @@ namespace PocketEscargot.Tests
             ui.Join(5000);
             Peer.All.ForEach(peer => peer.Tcp.Close());
             Peer.All.Clear();
-            server.Kill();
+            if (!server.HasExited)
+            {
+                server.Kill();
+            }
             server.WaitForExit();
             //结束上一个聊天窗口的接收循环
             SendMessengeForm.is_login = 0;
@@ -174,6 +177,11 @@ namespace PocketEscargot.Tests
             sb.Send("MSG 3 N " + (body.Length + 126) + "\r\n" + Header + text);
         }
 
+        static Thread Reader_thread(object f)
+        {
+            return (Thread)f.GetType().GetField("th_bcg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        }
+
         static string Item(MainForm f, int i)
         {
             return f.listBox1.Items.Count > i ? (string)f.listBox1.Items[i] : "";
@@ -226,6 +234,10 @@ namespace PocketEscargot.Tests
             string[] msg = sb.Expect("MSG alice alice");
             byte[] payload = new BinaryReader(sb.Stream).ReadBytes(int.Parse(msg[3]));
             Assert.AreEqual(Header + "你好", Encoding.UTF8.GetString(payload));
+
+            //服务器断开: 接收线程结束
+            server.Kill();
+            Assert.IsTrue(Reader_thread(On(() => form.chat_form)).Join(5000));
         }
 
         [Test]
@@ -285,7 +297,7 @@ namespace PocketEscargot.Tests
             Assert.AreEqual("alice", bob.Expect("FLN")[1]);
             foreach (object f in new object[] { form, chat })
             {
-                Thread th = (Thread)f.GetType().GetField("th_bcg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                Thread th = Reader_thread(f);
                 Assert.IsTrue(!th.IsAlive || th.IsBackground);
             }
         }
