@@ -617,28 +617,31 @@ namespace PocketEscargot
         /// <summary>
         /// 特制字节流发送
         /// </summary>
-        private void Sender(string inf)
+        private bool Sender(string inf)
         {
             send_temp_bytes = Encoding.ASCII.GetBytes(inf);
 
-            Sender_v();
+            return Sender_v();
         }
-        private void Sender(byte[] inf)
+        private bool Sender(byte[] inf)
         {
             send_temp_bytes = inf;
 
-            Sender_v();
+            return Sender_v();
         }
 
-        private void Sender_v()
+        /// <returns>是否已发出</returns>
+        private bool Sender_v()
         {
             try
             {
                 tcp_stream.Write(send_temp_bytes, 0, send_temp_bytes.Length);
                 tcp_stream.Flush();
+                return true;
             }
             catch
             {
+                return false;
             }
             finally
             {
@@ -706,12 +709,13 @@ namespace PocketEscargot
                 byte[] mes_byte = Encoding.UTF8.GetBytes(anti_code_inf);
                 int mes_byte_len = mes_byte.Length + 126;
 
-                Sender("MSG " + seccess_con + " N " + mes_byte_len + "\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=%E5%AE%8B%E4%BD%93; EF=; CO=0; CS=86; PF=0\r\n\r\n");
-                Sender(mes_byte);
+                //发送失败则不记为已发送, 消息留在输入框
+                if (Sender("MSG " + seccess_con + " N " + mes_byte_len + "\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=%E5%AE%8B%E4%BD%93; EF=; CO=0; CS=86; PF=0\r\n\r\n") && Sender(mes_byte))
+                {
+                    Add_Mes_to_Textbox1(textBox2.Text, s_name);
 
-                Add_Mes_to_Textbox1(textBox2.Text, s_name);
-
-                textBox2.Text = "";
+                    textBox2.Text = "";
+                }
             }
         }
 

@@ -235,9 +235,16 @@ namespace PocketEscargot.Tests
             byte[] payload = new BinaryReader(sb.Stream).ReadBytes(int.Parse(msg[3]));
             Assert.AreEqual(Header + "你好", Encoding.UTF8.GetString(payload));
 
-            //服务器断开: 接收线程结束
+            //服务器断开: 接收线程结束, 发不出的消息不记为已发送
             server.Kill();
             Assert.IsTrue(Reader_thread(On(() => form.chat_form)).Join(5000));
+            form.Invoke(new MethodInvoker(delegate
+            {
+                form.chat_form.textBox2.Text = "再见";
+                form.chat_form.menuItem2.PerformClick();
+            }));
+            Assert.AreEqual("再见", On(() => form.chat_form.textBox2.Text));
+            Assert.IsFalse(File.ReadAllText("alice\\bob\\mes_save.txt").Contains("再见"));
         }
 
         [Test]
