@@ -378,7 +378,15 @@ namespace PocketEscargot
         {
             #region 连接服务器
 
-            tcp_client = new TcpClient(server, port);
+            try
+            {
+                tcp_client = new TcpClient(server, port);
+            }
+            catch (SocketException)
+            {
+                //服务器无法连接
+                return;
+            }
             tcp_stream = tcp_client.GetStream();
             tcp_reader = new StreamReader(tcp_stream, Encoding.UTF8);
             tcp_writer = new StreamWriter(tcp_stream, Encoding.ASCII) { AutoFlush = true };

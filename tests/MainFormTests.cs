@@ -245,6 +245,9 @@ namespace PocketEscargot.Tests
             }));
             Assert.AreEqual("再见", On(() => form.chat_form.textBox2.Text));
             Assert.IsFalse(File.ReadAllText("alice\\bob\\mes_save.txt").Contains("再见"));
+
+            //交换机无法连接: 连接函数不抛出异常 (在其线程上会使程序退出)
+            typeof(SendMessengeForm).GetMethod("Connect_to_Server", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(On(() => form.chat_form), null);
         }
 
         [Test]
