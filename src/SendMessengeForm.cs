@@ -82,6 +82,11 @@ namespace PocketEscargot
                 {
                     components.Dispose();
                 }
+                //关闭连接, 结束接收线程
+                if (tcp_client != null)
+                {
+                    tcp_client.Close();
+                }
             }
             base.Dispose(disposing);
         }

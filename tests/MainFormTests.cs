@@ -208,6 +208,12 @@ namespace PocketEscargot.Tests
 
             bob.Tcp.Close();
             Wait_for(() => Item(form, 0) == "bob （离线）" && form.chat_form.name_l.Text == "bob （离线）");
+
+            //再开聊天: 上一个聊天窗口关闭, 其连接与接收线程结束
+            SendMessengeForm first = On(() => form.chat_form);
+            form.Invoke(new MethodInvoker(form.menuItem3.PerformClick));
+            Wait_for(() => form.chat_form != first && first.IsDisposed);
+            Assert.IsTrue(Reader_thread(first).Join(5000));
         }
 
         [Test]
