@@ -23,7 +23,7 @@ namespace PocketEscargot
         public static string server = "";
         public static int port = 0;
 
-        public static int seccess_con = 1;
+        public static int trid = 1;
 
         public static int is_login = 0;
 
@@ -571,8 +571,8 @@ namespace PocketEscargot
                             if (temp_sp[0] == "USR" && temp_sp[2] == "OK" && user_temp == "1")
                             {
                                 // 字符串验证
-                                seccess_con = int.Parse(temp_sp[1]) + 1;
-                                Sender("CAL " + seccess_con + " " + o_name + "\r\n");
+                                trid = int.Parse(temp_sp[1]) + 1;
+                                Sender("CAL " + trid + " " + o_name + "\r\n");
 
                                 //清空user_temp
                                 user_temp = "";
@@ -581,7 +581,7 @@ namespace PocketEscargot
                             //接受开场会话
                             else if (temp_sp[0] == "CAL")
                             {
-                                seccess_con = int.Parse(temp_sp[1]) + 1;
+                                trid = int.Parse(temp_sp[1]) + 1;
                             }
                             //对方加入会话
                             else if (temp_sp[0] == "JOI")
@@ -593,7 +593,7 @@ namespace PocketEscargot
                             //取得会话即将开始
                             else if (temp_sp[0] == "IRO")
                             {
-                                seccess_con = int.Parse(temp_sp[1]) + 1;
+                                trid = int.Parse(temp_sp[1]) + 1;
 
                                 //激活textbox2控件
                                 Ji_Huo_Guan_Bi_Textbox2();
@@ -723,7 +723,7 @@ namespace PocketEscargot
                 int mes_byte_len = mes_byte.Length + 126;
 
                 //发送失败则不记为已发送, 消息留在输入框
-                if (Sender("MSG " + seccess_con + " N " + mes_byte_len + "\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=%E5%AE%8B%E4%BD%93; EF=; CO=0; CS=86; PF=0\r\n\r\n") && Sender(mes_byte))
+                if (Sender("MSG " + trid + " N " + mes_byte_len + "\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\nX-MMS-IM-Format: FN=%E5%AE%8B%E4%BD%93; EF=; CO=0; CS=86; PF=0\r\n\r\n") && Sender(mes_byte))
                 {
                     Add_Mes_to_Textbox1(textBox2.Text, s_name);
 
