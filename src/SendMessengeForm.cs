@@ -485,17 +485,11 @@ namespace PocketEscargot
         {
             this.BeginInvoke(new MethodInvoker(delegate
             {
-                Image image1 = PocketEscargot.Properties.Resources._1_2;
-                Image image2 = PocketEscargot.Properties.Resources._2_2;
-                Image image3 = PocketEscargot.Properties.Resources._3_2;
-                Image image4 = PocketEscargot.Properties.Resources._4_2;
-                Image image5 = PocketEscargot.Properties.Resources._5_2;
-
                 if (zhuangtai_num == 0)
                 {
                     this.name_l.Text = o_fri_name + " （在线）";
 
-                    this.name_p.Image = image1;
+                    this.name_p.Image = PocketEscargot.Properties.Resources._1_2;
 
                     this.menuItem4.Enabled = false;
 
@@ -505,7 +499,7 @@ namespace PocketEscargot
                 {
                     this.name_l.Text = o_fri_name + " （离线）";
 
-                    this.name_p.Image = image2;
+                    this.name_p.Image = PocketEscargot.Properties.Resources._2_2;
 
                     this.menuItem4.Enabled = false;
 
@@ -515,7 +509,7 @@ namespace PocketEscargot
                 {
                     this.name_l.Text = o_fri_name + " （离开）";
 
-                    this.name_p.Image = image4;
+                    this.name_p.Image = PocketEscargot.Properties.Resources._4_2;
 
                     this.menuItem4.Enabled = false;
 
@@ -525,7 +519,7 @@ namespace PocketEscargot
                 {
                     this.name_l.Text = o_fri_name + " （忙碌）";
 
-                    this.name_p.Image = image3;
+                    this.name_p.Image = PocketEscargot.Properties.Resources._3_2;
 
                     this.menuItem4.Enabled = false;
 
@@ -535,7 +529,7 @@ namespace PocketEscargot
                 {
                     this.name_l.Text = o_fri_name + " （陌生）";
 
-                    this.name_p.Image = image5;
+                    this.name_p.Image = PocketEscargot.Properties.Resources._5_2;
 
                     this.menuItem4.Enabled = true;
 
@@ -656,9 +650,6 @@ namespace PocketEscargot
             {
                 return false;
             }
-            finally
-            {
-            }
         }
 
         /// <summary>
@@ -668,8 +659,7 @@ namespace PocketEscargot
         {
             string fileName = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
             char[] div = { '\\' };
-            string[] temp = new string[100];
-            temp = fileName.Split(div);
+            string[] temp = fileName.Split(div);
             string file = "";
             for (int i = 0; i < temp.Length - 1; i++)
             {
@@ -718,8 +708,7 @@ namespace PocketEscargot
         {
             if (textBox2.Text != "")
             {
-                string anti_code_inf = textBox2.Text;
-                byte[] mes_byte = Encoding.UTF8.GetBytes(anti_code_inf);
+                byte[] mes_byte = Encoding.UTF8.GetBytes(textBox2.Text);
                 int mes_byte_len = mes_byte.Length + 126;
 
                 //发送失败则不记为已发送, 消息留在输入框
