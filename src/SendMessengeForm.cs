@@ -296,7 +296,7 @@ namespace PocketEscargot
             server = "";
             port = 0;
 
-            //获取result账号
+            //获取本人与对方账号
             s_name = get_s_name;
             o_name = get_o_name;
             //获取登录密钥
@@ -564,7 +564,7 @@ namespace PocketEscargot
                             //第4步所收到的推送
                             if (temp_sp[0] == "USR" && temp_sp[2] == "OK" && user_temp == "1")
                             {
-                                // 字符串验证
+                                //下一个交易号
                                 trid = int.Parse(temp_sp[1]) + 1;
                                 Sender("CAL " + trid + " " + o_name + "\r\n");
 
@@ -791,7 +791,7 @@ namespace PocketEscargot
         }
 
         /// <summary>
-        /// 自创re_ReadLine()函数
+        /// 自创new_ReadLine()函数
         /// </summary>
         public string new_ReadLine()
         {
